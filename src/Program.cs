@@ -98,11 +98,12 @@ namespace AddinMarshallingBootstrapper
 
         private static object getAddin(Dictionary<string, string> parameters)
         {
+            object oApp = null;
             try
             {
                 // Attaches to an already running instance; this throws when none is registered,
                 // which the catch turns into a null result.
-                object oApp = Marshal.GetActiveObject("Outlook.Application");
+                oApp = Marshal.GetActiveObject("Outlook.Application");
                 if(oApp == null)
                 {
                     Say("Outlook application is not found");
@@ -125,6 +126,10 @@ namespace AddinMarshallingBootstrapper
             catch (Exception err)
             {
                 Say("ERROR " + err.Message);
+                if (oApp != null)
+                {
+                    Marshal.ReleaseComObject(oApp);
+                }
                 return null;
             }
         }
@@ -132,9 +137,8 @@ namespace AddinMarshallingBootstrapper
         private static string getInstaller(Dictionary<string, string> parameters)
         {
             string res = parameters["installer"];
-            // "setup" becomes "setup.exe"; the suffix check is case-sensitive, so "SETUP.EXE" gets
-            // ".exe" appended.
-            if(!res.EndsWith(".exe"))
+            // "setup" becomes "setup.exe"; the suffix check ignores case, so "SETUP.EXE" stays as is.
+            if(!res.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
             {
                 res += ".exe";
             }

@@ -80,9 +80,12 @@ namespace AddinMarshallingBootstrapper.Tests
         {
             string folder = NewFolder();
             File.WriteAllText(Path.Combine(folder, "setup.exe"), "");
+            File.WriteAllText(Path.Combine(folder, "SETUP.EXE"), "");
 
             Assert.Equal(Path.Combine(folder, "setup.exe"),
                 Call("getInstaller", new Dictionary<string, string> { { "installer", Path.Combine(folder, "setup") } }));
+            Assert.Equal(Path.Combine(folder, "SETUP.EXE"),
+                Call("getInstaller", new Dictionary<string, string> { { "installer", Path.Combine(folder, "SETUP.EXE") } }));
             var ex = Assert.Throws<Exception>(() =>
                 Call("getInstaller", new Dictionary<string, string> { { "installer", Path.Combine(folder, "other") } }));
             Assert.Equal("Installer is missing", ex.Message);
