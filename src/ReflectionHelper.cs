@@ -6,13 +6,13 @@ namespace AddinMarshallingBootstrapper {
 	/// Late-bound member access, so COM objects can be used without interop types.
 	/// </summary>
 	public static class ReflectionHelper {
-		public static object InvokeMethod(object obj, string sProperty, object[] oParam) {
+		public static object InvokeMethod(object obj, string sMethod, object[] oParam) {
 			try {
 				// Any failure is rethrown as a plain Exception naming the member; the original
 				// exception is kept only as message text.
-				return obj.GetType().InvokeMember(sProperty, BindingFlags.InvokeMethod, null, obj, oParam);
+				return obj.GetType().InvokeMember(sMethod, BindingFlags.InvokeMethod, null, obj, oParam);
 			} catch (Exception ex) {
-				throw new Exception("Unable to invoke method " + sProperty + " (" + ex.Message + ")");
+				throw new Exception("Unable to invoke method " + sMethod + " (" + ex.Message + ")");
 			}
 		}
 
