@@ -158,7 +158,7 @@ namespace AddinMarshallingBootstrapper
             // gives {"addin": "My Addin", "installer": "setup"}. A slash inside a value splits it
             // too.
             string[] parameters = args
-                .Aggregate((s1,s2) => s1 = s1 + " " + s2).Split(new string[] { @"/" }, StringSplitOptions.RemoveEmptyEntries);
+                .Aggregate((s1,s2) => s1 + " " + s2).Split(new string[] { @"/" }, StringSplitOptions.RemoveEmptyEntries);
 
             // Requires at least two slash-separated pieces.
             if (parameters.Length < 2)
